@@ -53,6 +53,7 @@ public sealed partial class CardDavService : ICardDavService
             case ResourceType.Root:
                 ProcessPropFindRoot(context, response);
                 break;
+            case ResourceType.PrincipalCollection:
             case ResourceType.Principal:
                 ProcessPropFindPrincipal(context, response, context.CurrentPrincipal);
                 break;

@@ -23,6 +23,8 @@ internal class ReportContext(HttpRequest httpRequest, ICardDavPrincipal principa
 
     public List<XElement> Hrefs { get; }
 
+    public string SyncToken { get; set; }
+
     public XDocument GetResult()
     {
         var el = new XElement(XNames.Multistatus,
@@ -32,6 +34,11 @@ internal class ReportContext(HttpRequest httpRequest, ICardDavPrincipal principa
         foreach (var r in Responses)
         {
             el.Add(r.GetResut());
+        }
+
+        if (SyncToken != null)
+        {
+            el.Add(new XElement(XNames.SyncToken, SyncToken));
         }
 
         return new XDocument(new XDeclaration("1.0", "utf-8", null), el);

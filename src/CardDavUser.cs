@@ -1,0 +1,10 @@
+namespace CardDav;
+
+public class CardDavUser : ICardDavPrincipal
+{
+    public string Uid { get; set; }
+
+    public string Name { get; set; }
+
+    public string Password { get; set; }
+}

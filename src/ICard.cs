@@ -1,0 +1,8 @@
+namespace CardDav;
+
+public interface ICard
+{
+    string Uid { get; }
+
+    string ETag { get; }
+}

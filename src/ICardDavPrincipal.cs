@@ -1,0 +1,8 @@
+namespace CardDav;
+
+public interface ICardDavPrincipal
+{
+    string Uid { get; }
+
+    string Name { get; }
+}

@@ -1,0 +1,10 @@
+using Microsoft.AspNetCore.Http;
+
+namespace CardDav;
+
+public interface ICardDavPrincipalProvider
+{
+    ICardDavPrincipal GetPricipal(HttpRequest request);
+
+    ICardDavPrincipal GetPricipal(string uid);
+}

@@ -1,0 +1,8 @@
+namespace CardDav;
+
+public enum PropFindQueryType
+{
+    Prop,
+    AllProp,
+    PropName
+}

@@ -1,0 +1,11 @@
+namespace CardDav;
+
+public enum ResourceType
+{
+    Root,
+    PrincipalCollection,
+    Principal,
+    AddressbookHome,
+    Addressbook,
+    Card
+}
