@@ -32,7 +32,7 @@ public sealed partial class CardDavService
         var syncToken = context.Qry.Elements().FirstOrDefault(x => x.Name.LocalName == "sync-token")?.Value;
 
         // the sync-token is the book's CTag: an older one gets every card again
-        if (syncToken != addressBook.CTag)
+        if (syncToken != addressBook?.CTag)
         {
             foreach (var card in _addressBookProvider.GetCards(addressBook))
             {
@@ -40,14 +40,18 @@ public sealed partial class CardDavService
             }
         }
 
-        context.SyncToken = addressBook.CTag;
+        context.SyncToken = addressBook?.CTag;
     }
 
+    // another principal's books are not served
     private ICardDavPrincipal GetReportPrincipal(ReportContext context, CardDavRoute request)
     {
-        return context.CurrentPrincipal.Uid == request.Principal
-            ? context.CurrentPrincipal
-            : _cardDavPrincipalProvider.GetPricipal(request.Principal);
+        if (context.CurrentPrincipal.Uid != request.Principal)
+        {
+            throw new CardDavException("Principal " + request.Principal + " not allowed");
+        }
+
+        return context.CurrentPrincipal;
     }
 
     private void AddCardResponse(ReportContext context, ICardDavPrincipal principal, IAddressBook addressBook, ICard card)

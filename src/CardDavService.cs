@@ -70,12 +70,15 @@ public sealed partial class CardDavService : ICardDavService
             case ResourceType.Card:
                 if (currentPrincipal.Uid != parameters.Principal)
                 {
-                    currentPrincipal = _cardDavPrincipalProvider.GetPricipal(parameters.Principal);
+                    throw new CardDavException("Principal " + parameters.Principal + " not allowed");
                 }
                 addressBook = GetAddressBook(currentPrincipal, parameters.AddressBook);
                 var card = _addressBookProvider.GetCards(addressBook)
                     .FirstOrDefault(x => x.Uid.Equals(parameters.Card));
-                ProcessPropFindCard(context, response, card);
+                if (card != null)
+                {
+                    ProcessPropFindCard(context, response, card);
+                }
                 break;
         }
 
@@ -295,7 +298,7 @@ public sealed partial class CardDavService : ICardDavService
             {
                 var newResponse = new Response(context.Routes.GetCardUrl(
                     context.Parameters.Principal,
-                    context.Parameters.AddressBook,
+                    GetId(addressBook),
                     card.Uid));
 
                 context.Responses.Add(newResponse);
@@ -354,9 +357,7 @@ public sealed partial class CardDavService : ICardDavService
 
         foreach (var request in hrefs)
         {
-            var principal = context.CurrentPrincipal.Uid == request.Principal
-                ? context.CurrentPrincipal
-                : _cardDavPrincipalProvider.GetPricipal(request.Principal);
+            var principal = GetReportPrincipal(context, request);
 
             if (request.ResourceType == ResourceType.Addressbook)
             {
@@ -366,7 +367,7 @@ public sealed partial class CardDavService : ICardDavService
 
                 foreach (var card in cards)
                 {
-                    var newResponse = new Response(context.RouteProvider.GetCardUrl(principal.Uid, addressBook.Id.ToString(), card.Uid));
+                    var newResponse = new Response(context.RouteProvider.GetCardUrl(principal.Uid, GetId(addressBook), card.Uid));
                     SetCard(newResponse, card);
                     context.Responses.Add(newResponse);
                 }
@@ -378,8 +379,12 @@ public sealed partial class CardDavService : ICardDavService
                 var cards = _addressBookProvider.GetCards(addressBook);
 
                 var card = cards.FirstOrDefault(x => x.Uid == request.Card);
+                if (card == null)
+                {
+                    continue;
+                }
 
-                var newResponse = new Response(context.RouteProvider.GetCardUrl(principal.Uid, addressBook.Id.ToString(), card.Uid));
+                var newResponse = new Response(context.RouteProvider.GetCardUrl(principal.Uid, GetId(addressBook), card.Uid));
                 SetCard(newResponse, card);
                 context.Responses.Add(newResponse);
             }

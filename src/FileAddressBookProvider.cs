@@ -36,7 +36,7 @@ public class FileAddressBookProvider : IAddressBookProvider
 
     public IEnumerable<ICard> GetCards(IAddressBook addressBook)
     {
-        return ((FileAddressBook)addressBook).Cards;
+        return ((FileAddressBook)addressBook)?.Cards ?? [];
     }
 
     public string GetCardData(ICard card)

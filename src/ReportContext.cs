@@ -19,9 +19,9 @@ internal class ReportContext(HttpRequest httpRequest, ICardDavPrincipal principa
 
     public XElement Qry { get; } = qry;
 
-    public List<XElement> Props { get; }
+    public List<XElement> Props { get; } = [];
 
-    public List<XElement> Hrefs { get; }
+    public List<XElement> Hrefs { get; } = [];
 
     public string SyncToken { get; set; }
 

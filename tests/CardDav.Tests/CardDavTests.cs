@@ -18,6 +18,8 @@ namespace CardDav.Tests;
 public sealed class CardDavTests : IDisposable
 {
     const string Book = "/carddav/principals/alice/addressbooks/contacts";
+    const string MissingBook = "/carddav/principals/alice/addressbooks/gone";
+    const string BobsBook = "/carddav/principals/bob/addressbooks/contacts";
     const string Namespaces = "xmlns:d=\"DAV:\" xmlns:c=\"urn:ietf:params:xml:ns:carddav\" xmlns:cs=\"http://calendarserver.org/ns/\"";
     static readonly XNamespace D = "DAV:";
     static readonly XNamespace C = "urn:ietf:params:xml:ns:carddav";
@@ -32,12 +34,15 @@ public sealed class CardDavTests : IDisposable
         Directory.CreateDirectory(Path.Combine(_dataPath, "alice", "contacts"));
         WriteCard("bob", "FN:Bob Example\r\nEMAIL;TYPE=INTERNET:bob@example.com");
         WriteCard("carol", "FN:Carol Test\r\nitem1.EMAIL:carol@exam\r\n ple.org");
+        Directory.CreateDirectory(Path.Combine(_dataPath, "bob", "contacts"));
+        File.Copy(CardPath("bob"), Path.Combine(_dataPath, "bob", "contacts", "bob.vcf"));
 
         _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder => builder
             .UseSetting("CardDav:DataPath", _dataPath)
             .UseSetting("CardDav:Users:0:Uid", "alice")
             .UseSetting("CardDav:Users:0:Name", "Alice Tester")
-            .UseSetting("CardDav:Users:0:Password", "secret"));
+            .UseSetting("CardDav:Users:0:Password", "secret")
+            .UseSetting("CardDav:Users:1:Uid", "bob"));
         _client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
         _client.DefaultRequestHeaders.Authorization = Basic("alice:secret");
     }
@@ -123,13 +128,20 @@ public sealed class CardDavTests : IDisposable
 
         Assert.NotEmpty(Ok(doc, D + "getetag").Value);
         Assert.NotNull(PropsWithStatus(doc, "404").Element(D + "unknown"));
+
+        foreach (var url in new[] { Book + "/nobody", MissingBook + "/bob" })
+        {
+            Assert.Empty((await PropFind(url, "0", "<d:getetag/>")).Descendants(D + "propstat"));
+        }
+        await AssertRefused("PROPFIND", BobsBook + "/bob", "<d:propfind xmlns:d=\"DAV:\"><d:prop><d:getetag/></d:prop></d:propfind>");
     }
 
     [Fact]
     public async Task MultigetReturnsCardTextByCardOrBookHref()
     {
         var doc = await Report("<c:addressbook-multiget " + Namespaces + "><d:prop><d:getetag/><c:address-data/></d:prop>"
-            + "<d:href>" + Book + "/carol</d:href><d:href>" + Book + "/bob</d:href></c:addressbook-multiget>");
+            + "<d:href>" + Book + "/carol</d:href><d:href>" + Book + "/nobody</d:href><d:href>" + MissingBook + "/bob</d:href>"
+            + "<d:href>" + Book + "/bob</d:href></c:addressbook-multiget>");
 
         Assert.Equal([Book + "/carol", Book + "/bob"], Hrefs(doc));
         Assert.Equal(File.ReadAllText(CardPath("carol")), doc.Descendants(C + "address-data").First().Value);
@@ -138,6 +150,7 @@ public sealed class CardDavTests : IDisposable
         doc = await Report("<c:addressbook-multiget " + Namespaces + "><d:href>" + Book + "</d:href></c:addressbook-multiget>");
 
         Assert.Equal([Book + "/bob", Book + "/carol"], Hrefs(doc));
+        await AssertRefused("REPORT", Book, "<c:addressbook-multiget " + Namespaces + "><d:href>" + BobsBook + "/bob</d:href></c:addressbook-multiget>");
     }
 
     [Fact]
@@ -148,6 +161,7 @@ public sealed class CardDavTests : IDisposable
         Assert.Equal([Book + "/bob"], Hrefs(doc));
         Assert.Equal(File.ReadAllText(CardPath("bob")), doc.Descendants(C + "address-data").Single().Value);
         Assert.Empty(Hrefs(await Report(Query("<c:filter><c:prop-filter name=\"FN\"><c:text-match>nobody</c:text-match></c:prop-filter></c:filter>"))));
+        await AssertRefused("REPORT", BobsBook, Query(""));
     }
 
     [Theory]
@@ -183,6 +197,8 @@ public sealed class CardDavTests : IDisposable
         var changed = await Report(Sync(token));
         Assert.Equal([Book + "/bob", Book + "/carol", Book + "/dave"], Hrefs(changed));
         Assert.NotEqual(token, changed.Root.Element(D + "sync-token").Value);
+
+        Assert.Empty(Hrefs(await Multistatus("REPORT", MissingBook, Sync(""), "1")));
     }
 
     [Fact]
@@ -223,6 +239,13 @@ public sealed class CardDavTests : IDisposable
         Assert.Contains("CardDavException", await propFind.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.InternalServerError, report.StatusCode);
         Assert.Contains("CardDavException", await report.Content.ReadAsStringAsync());
+    }
+
+    async Task AssertRefused(string method, string url, string body)
+    {
+        var response = await Send(method, url, body);
+        Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+        Assert.Contains("not allowed", await response.Content.ReadAsStringAsync());
     }
 
     static AuthenticationHeaderValue Basic(string credentials)
