@@ -43,7 +43,7 @@ public class BasicAuthenticationHandler : AuthenticationHandler<AuthenticationSc
         var uid = separator < 0 ? credentials : credentials.Substring(0, separator);
         var password = separator < 0 ? "" : credentials.Substring(separator + 1);
 
-        if (_principalProvider.GetPricipal(uid) is not CardDavUser user || user.Password != password)
+        if (_principalProvider.GetPrincipal(uid) is not CardDavUser user || user.Password != password)
         {
             return Task.FromResult(AuthenticateResult.Fail("Invalid user or password"));
         }

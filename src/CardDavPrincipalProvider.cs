@@ -16,12 +16,12 @@ public class CardDavPrincipalProvider : ICardDavPrincipalProvider
         _users = configuration.GetSection("CardDav:Users").Get<List<CardDavUser>>() ?? [];
     }
 
-    public ICardDavPrincipal GetPricipal(HttpRequest request)
+    public ICardDavPrincipal GetPrincipal(HttpRequest request)
     {
-        return GetPricipal(request.HttpContext.User.Identity.Name);
+        return GetPrincipal(request.HttpContext.User.Identity.Name);
     }
 
-    public ICardDavPrincipal GetPricipal(string uid)
+    public ICardDavPrincipal GetPrincipal(string uid)
     {
         return _users.FirstOrDefault(x => x.Uid == uid);
     }

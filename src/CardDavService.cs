@@ -40,7 +40,7 @@ public sealed partial class CardDavService : ICardDavService
             props = qry.Elements().ToList();
         }
 
-        var currentPrincipal = _cardDavPrincipalProvider.GetPricipal(httpRequest);
+        var currentPrincipal = _cardDavPrincipalProvider.GetPrincipal(httpRequest);
 
         var context = new PropFindContext(httpRequest, routes, propFindQueryType, depth, props, currentPrincipal, parameters);
 
@@ -95,7 +95,7 @@ public sealed partial class CardDavService : ICardDavService
 
         int depth = GetDepth(httpRequest);
 
-        var currentPrincipal = _cardDavPrincipalProvider.GetPricipal(httpRequest);
+        var currentPrincipal = _cardDavPrincipalProvider.GetPrincipal(httpRequest);
 
         var context = new ReportContext(httpRequest, currentPrincipal, depth, routes, qry);
 

@@ -4,7 +4,7 @@ namespace CardDav;
 
 public interface ICardDavPrincipalProvider
 {
-    ICardDavPrincipal GetPricipal(HttpRequest request);
+    ICardDavPrincipal GetPrincipal(HttpRequest request);
 
-    ICardDavPrincipal GetPricipal(string uid);
+    ICardDavPrincipal GetPrincipal(string uid);
 }

@@ -31,7 +31,7 @@ internal class PropFindContext(HttpRequest request, IRouteProvider routes, PropF
 
         foreach (var r in Responses)
         {
-            el.Add(r.GetResut());
+            el.Add(r.GetResult());
         }
 
         return new XDocument(new XDeclaration("1.0", "utf-8", null), el);

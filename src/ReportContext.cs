@@ -33,7 +33,7 @@ internal class ReportContext(HttpRequest httpRequest, ICardDavPrincipal principa
 
         foreach (var r in Responses)
         {
-            el.Add(r.GetResut());
+            el.Add(r.GetResult());
         }
 
         if (SyncToken != null)

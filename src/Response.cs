@@ -28,7 +28,7 @@ internal class Response(string href)
         _notFoundProps.Add(new XElement(name));
     }
 
-    public XElement GetResut()
+    public XElement GetResult()
     {
         var el = new XElement(XNames.Response,
             new XElement(XNames.Href, _href));
