@@ -157,9 +157,6 @@ public class CardDavController : ControllerBase, IRouteProvider
     [Route("principals/{principal}/addressbooks/{addressbook}")]
     public IActionResult Report(string principal, string addressbook)
     {
-        var parms = new PropFindParameters();
-        parms.Principal = principal;
-        parms.AddressBook = addressbook;
         var xDoc = _cardDavService.Report(Request, this);
         return MultistatusResult(xDoc);
     }

@@ -445,12 +445,9 @@ public sealed partial class CardDavService : ICardDavService
     private static string GetBody(HttpRequest request)
     {
         request.Body.Position = 0;
-        var encoding = Encoding.UTF8;
-        using (var reader = new StreamReader(request.Body, encoding, false, 1024, true))
+        using (var reader = new StreamReader(request.Body, Encoding.UTF8, false, 1024, true))
         {
-            var task = reader.ReadToEndAsync();
-            var result = task.GetAwaiter().GetResult();
-            return result;
+            return reader.ReadToEndAsync().GetAwaiter().GetResult();
         }
     }
 
@@ -470,14 +467,13 @@ public sealed partial class CardDavService : ICardDavService
         var hv = request.Headers["Depth"];
         if (hv.Count > 0)
         {
-            var depth = hv[0].ToLowerInvariant() switch
+            return hv[0].ToLowerInvariant() switch
             {
                 "0" => 0,
                 "1" => 1,
                 "infinity" => int.MaxValue,
                 _ => 0,
             };
-            return depth;
         }
         return 0;
     }
