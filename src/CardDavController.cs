@@ -80,7 +80,7 @@ public class CardDavController : ControllerBase, IRouteProvider
     public IActionResult WellKnown()
     {
         Response.Headers.Add("Location", $"{Request.Scheme}://{Request.Host.Value}/carddav/");
-        return new StatusCodeResult(302);
+        return new StatusCodeResult(StatusCodes.Status302Found);
     }
 
     [AcceptVerbs("PROPFIND")]
