@@ -11,7 +11,7 @@ public sealed partial class CardDavService
     private void ProcessReportAddressBookQuery(ReportContext context)
     {
         var request = context.RouteProvider.GetReportItemUrl(context.Request.Path);
-        var principal = GetReportPrincipal(context, request);
+        var principal = GetAllowedPrincipal(context.CurrentPrincipal, request.Principal);
         var addressBook = GetAddressBook(principal, request.AddressBook);
         var filter = context.Qry.Elements().FirstOrDefault(x => x.Name.LocalName == "filter");
 
@@ -27,7 +27,7 @@ public sealed partial class CardDavService
     private void ProcessReportSyncCollection(ReportContext context)
     {
         var request = context.RouteProvider.GetReportItemUrl(context.Request.Path);
-        var principal = GetReportPrincipal(context, request);
+        var principal = GetAllowedPrincipal(context.CurrentPrincipal, request.Principal);
         var addressBook = GetAddressBook(principal, request.AddressBook);
         var syncToken = context.Qry.Elements().FirstOrDefault(x => x.Name.LocalName == "sync-token")?.Value;
 
@@ -44,14 +44,14 @@ public sealed partial class CardDavService
     }
 
     // another principal's books are not served
-    private ICardDavPrincipal GetReportPrincipal(ReportContext context, CardDavRoute request)
+    private static ICardDavPrincipal GetAllowedPrincipal(ICardDavPrincipal currentPrincipal, string principal)
     {
-        if (context.CurrentPrincipal.Uid != request.Principal)
+        if (currentPrincipal.Uid != principal)
         {
-            throw new CardDavException("Principal " + request.Principal + " not allowed");
+            throw new CardDavException("Principal " + principal + " not allowed");
         }
 
-        return context.CurrentPrincipal;
+        return currentPrincipal;
     }
 
     private void AddCardResponse(ReportContext context, ICardDavPrincipal principal, IAddressBook addressBook, ICard card)

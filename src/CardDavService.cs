@@ -68,11 +68,7 @@ public sealed partial class CardDavService : ICardDavService
                 }
                 break;
             case ResourceType.Card:
-                if (currentPrincipal.Uid != parameters.Principal)
-                {
-                    throw new CardDavException("Principal " + parameters.Principal + " not allowed");
-                }
-                addressBook = GetAddressBook(currentPrincipal, parameters.AddressBook);
+                addressBook = GetAddressBook(GetAllowedPrincipal(currentPrincipal, parameters.Principal), parameters.AddressBook);
                 var card = _addressBookProvider.GetCards(addressBook)
                     .FirstOrDefault(x => x.Uid.Equals(parameters.Card));
                 if (card != null)
@@ -357,7 +353,7 @@ public sealed partial class CardDavService : ICardDavService
 
         foreach (var request in hrefs)
         {
-            var principal = GetReportPrincipal(context, request);
+            var principal = GetAllowedPrincipal(context.CurrentPrincipal, request.Principal);
 
             if (request.ResourceType == ResourceType.Addressbook)
             {
